@@ -273,6 +273,7 @@ namespace SnekCharmerEto
 
         public void SetSetting(SnekEEPROMAddrs addr, byte val)
         {
+            SendCmd(SnekConfigCmd.CONFIG_EEPROM_WRITE, new byte[] { (byte)addr, val });
         }
 
         public void GracefulDisconnect()
@@ -282,6 +283,12 @@ namespace SnekCharmerEto
 
         public byte? LoadSetting(byte addr)
         {
+            var result = SendCmd(SnekConfigCmd.CONFIG_EEPROM_READ, new byte[] { addr });
+
+            if (result != null)
+            {
+                return result[2];
+            }
             return null;
         }
 

@@ -69,6 +69,40 @@ namespace SnekCharmer.Tests
         }
 
         [Fact]
+        public void SettingsLoadFromTheBoardsEeprom()
+        {
+            var board = new SnekBoard();
+            board.Eeprom[1] = 0x04;
+            board.Eeprom[7] = 0x03;
+            using (var window = new Window(board))
+            {
+                window.WaitFor(() => window.Setting("Emulation Mode").Text == "PIUIO");
+                window.WaitFor(() => window.Setting("Current Cabinet Type").Text == "Pop'n SD");
+            }
+        }
+
+        [Fact]
+        public void SaveSettingsWritesTheChosenValuesSkipsEmptyOnesAndRestarts()
+        {
+            var board = new SnekBoard();
+            board.Eeprom[5] = 0xFF;
+            using (var window = new Window(board))
+            {
+                var emulationMode = window.Setting("Emulation Mode");
+                window.WaitFor(() => emulationMode.Text == "USB Gamepad");
+                emulationMode.Text = "PIUIO";
+                window.Setting("Coin Pulse").SelectedIndex = -1;
+                board.Eeprom[5] = 0x42;
+                window.Find<WinForms.Button>("Save Settings").PerformClick();
+                Assert.Equal(0x04, board.Eeprom[1]);
+                Assert.Equal(0x42, board.Eeprom[5]);
+                Assert.Contains("reset", window.Log);
+                window.WaitFor(() => !window.Connected);
+                window.WaitFor(() => window.Connected && emulationMode.Text == "PIUIO");
+            }
+        }
+
+        [Fact]
         public void RestartDeviceDisconnectsClearsTheSettingsAndReconnects()
         {
             using (var window = new Window(new SnekBoard()))
