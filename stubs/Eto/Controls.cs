@@ -67,13 +67,12 @@ namespace Eto.Forms
                 ControlObject.Controls.Remove(content?.ControlObject);
                 content = value;
                 ControlObject.Controls.Add(value.ControlObject);
-                // A group box sizes itself to its content; a scrollable scrolls it down; a window fills with it.
-                if (this is GroupBox)
-                    value.ControlObject.Location = ControlObject.DisplayRectangle.Location;
-                else
-                    value.ControlObject.Dock = this is Scrollable ? WinForms.DockStyle.Top : WinForms.DockStyle.Fill;
+                Place(value.ControlObject);
             }
         }
+
+        // A window fills with its content.
+        protected virtual void Place(WinForms.Control content) => content.Dock = WinForms.DockStyle.Fill;
     }
 
     public class Form : Panel
@@ -126,6 +125,9 @@ namespace Eto.Forms
         {
         }
 
+        // A group box sizes itself to its content.
+        protected override void Place(WinForms.Control content) => content.Location = ControlObject.DisplayRectangle.Location;
+
         public string Text
         {
             get => ControlObject.Text;
@@ -145,6 +147,9 @@ namespace Eto.Forms
         public Scrollable() : base(new WinForms.Panel { AutoScroll = true })
         {
         }
+
+        // A scrollable scrolls its content down.
+        protected override void Place(WinForms.Control content) => content.Dock = WinForms.DockStyle.Top;
 
         public BorderType Border
         {

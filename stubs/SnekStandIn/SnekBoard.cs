@@ -23,7 +23,7 @@ namespace SnekStandIn
 
         public byte[] Lights { get; } = new byte[32];
 
-        public string Version { get; set; } = "1.0.0";
+        public string Version { get; } = "1.0.0";
 
         // What the board is told: each light state, EEPROM write, reset and disconnect event.
         public TextWriter Log { get; set; } = TextWriter.Null;
