@@ -263,7 +263,7 @@ namespace SnekCharmerEto {
             return retVal;
         }
 
-        private GroupBox MakeStatusGropubox()
+        private GroupBox MakeStatusGroupBox()
         {
             GroupBox retVal = new GroupBox();
             retVal.Text = "Status";
@@ -434,7 +434,7 @@ namespace SnekCharmerEto {
             settingsGroupbox.Width = ClientSize.Width / 2;
 
             TableLayout mainLayout = new TableLayout();
-            mainLayout.Rows.Add(new TableRow(MakeStatusGropubox()));
+            mainLayout.Rows.Add(new TableRow(MakeStatusGroupBox()));
             mainLayout.Rows.Add(new TableRow(new TableCell(settingsGroupbox, true)));
             mainLayout.Rows.Add(new TableRow(new TableCell(MakeSettingsButtonLayout(), true)));
             mainLayout.Rows.Add(null);
