@@ -43,7 +43,7 @@ namespace SnekCharmerEto
                 Name = "Emulation Mode",
                 Type = SingleSetting.SettingType.Selection,
                 Description = "Sets the current operation mode of Snek.",
-                EepromAddress = 0x01
+                EepromAddress = (byte)SnekConfig.SnekEEPROMAddrs.SET_ADDR_IO_MODE_MODE
             };
             emulationMode.AddSetting(0x01, "USB Gamepad"); //HID_Gamepad_Emulation
             emulationMode.AddSetting(0x02, "Python 2"); //PYTHON2_EMULATION
@@ -59,7 +59,7 @@ namespace SnekCharmerEto
                 Name = "Enable EXTIO Emulation",
                 Type = SingleSetting.SettingType.Selection,
                 Description = "Allows Snek to emulate the EXTIO for debugging of individual sensors and for games that support talking directly to the device. This is mainly used for DDR.",
-                EepromAddress = 0x02
+                EepromAddress = (byte)SnekConfig.SnekEEPROMAddrs.SET_ADDR_EN_EXTIO
             };
             enableEXTIOEmulation.AddSetting(0x00, "Disabled");
             enableEXTIOEmulation.AddSetting(0xFF, "Enabled");
@@ -68,7 +68,7 @@ namespace SnekCharmerEto
                 Name = "Idle Lighting Mode",
                 Type = SingleSetting.SettingType.Selection,
                 Description = "Snek can control lights during a time when the game is not supplying lighting information such as bootup or console play.",
-                EepromAddress = 0x03
+                EepromAddress = (byte)SnekConfig.SnekEEPROMAddrs.SET_ADDR_IDLELIGHTMODE
             };
             idleLightingType.AddSetting(0x01, "Game Only"); //NOLED
             idleLightingType.AddSetting(0x02, "Marquee Animation"); //CYCLE
@@ -79,7 +79,7 @@ namespace SnekCharmerEto
                 Name = "Lighting Timeout",
                 Type = SingleSetting.SettingType.Selection,
                 Description = "Snek will wait this ammount of time after not receiving game lighting data to revert to the selected Idle Lighting Mode.",
-                EepromAddress = 0x04
+                EepromAddress = (byte)SnekConfig.SnekEEPROMAddrs.SET_ADDR_LIGHTTIMEOUTMINS
 
             };
             idleLightingModeTimeout.AddSetting(0x01, "1 Min");
@@ -90,7 +90,7 @@ namespace SnekCharmerEto
                 Name = "Coin Pulse",
                 Type = SingleSetting.SettingType.Selection,
                 Description = "Snek can increment the coin counter in the cabinet automatically.",
-                EepromAddress = 0x05
+                EepromAddress = (byte)SnekConfig.SnekEEPROMAddrs.SET_ADDR_AUTO_PULSE_COIN
             };
             enableCoinPulse.AddSetting(0x00, "Disabled");
             enableCoinPulse.AddSetting(0xFF, "Enabled");
@@ -99,7 +99,7 @@ namespace SnekCharmerEto
                 Name = "Dual Coin Slots Installed",
                 Type = SingleSetting.SettingType.Selection,
                 Description = "Snek can take care of pulsing the individual coin counters in the JAMMA cabinet if it knows there are one installed for each player.",
-                EepromAddress = 0x06
+                EepromAddress = (byte)SnekConfig.SnekEEPROMAddrs.SET_ADDR_DUAL_COIN_INSTALLED
             };
             enableDualCoinPulse.AddSetting(0x00, "False");
             enableDualCoinPulse.AddSetting(0xFF, "True");
@@ -108,7 +108,7 @@ namespace SnekCharmerEto
                 Name = "Current Cabinet Type",
                 Type = SingleSetting.SettingType.Selection,
                 Description = "Snek can be connected to a multitude of JAMMA cabinets and will adjust button and lighting mapping accordingly.",
-                EepromAddress = 0x07
+                EepromAddress = (byte)SnekConfig.SnekEEPROMAddrs.SET_ADDR_CURR_CABTYPE
             };
             currCabinetType.AddSetting(0x00, "Unknown");
             currCabinetType.AddSetting(0x01, "DDR Doubles");
