@@ -96,11 +96,9 @@ namespace SnekCharmerEto {
         public static Expression<Func<T, object>> GetPropertySelector<T>(string propertyName)
         {
             var parameter = Expression.Parameter(typeof(T), "x");
-            var getter = Expression.Lambda<Func<T, object>>(
+            return Expression.Lambda<Func<T, object>>(
                 Expression.Convert(Expression.Property(parameter, propertyName), typeof(object)),
                 parameter);
-
-            return getter;
         }
 
         private CheckBox MakeLightCheck(string propName)
@@ -353,12 +351,11 @@ namespace SnekCharmerEto {
             foreach (var setting in smSettings.AllSettings)
             {
                 //Get the ID and value out of the current settings UI.
-                byte addr = setting.EepromAddress;
                 byte newVal = 0;
                 if (byte.TryParse(dUserSettingsDropdown[setting.EepromAddress].SelectedKey, out newVal))
                 {
                     //Set the setting on the snek.
-                    scConfig.SetSetting((SnekConfig.SnekEEPROMAddrs)addr, newVal);
+                    scConfig.SetSetting((SnekConfig.SnekEEPROMAddrs)setting.EepromAddress, newVal);
                 }
 
             }
