@@ -299,10 +299,10 @@ namespace SnekCharmerEto
 
         private bool IsAnyBitSet(int byte_index, int pos)
         {
-            return IsBitSet(CurrentSensorState[0][byte_index], pos) ||
-                IsBitSet(CurrentSensorState[1][byte_index], pos) ||
-                IsBitSet(CurrentSensorState[2][byte_index], pos) ||
-                IsBitSet(CurrentSensorState[3][byte_index], pos);
+            return IsBitSet(CurrentSensorState[SENSOR_INDEX_UP][byte_index], pos) ||
+                IsBitSet(CurrentSensorState[SENSOR_INDEX_DOWN][byte_index], pos) ||
+                IsBitSet(CurrentSensorState[SENSOR_INDEX_LEFT][byte_index], pos) ||
+                IsBitSet(CurrentSensorState[SENSOR_INDEX_RIGHT][byte_index], pos);
         }
 
         private bool GetLightIndex(int index)
